@@ -1,5 +1,5 @@
 /*
- * Runs as a Windows service that holds at most one UsbWebSrv2 instance in the proxy field. OnStart
+ * Runs as a Windows service that holds at most one UsbWebServiceHost instance in the proxy field. OnStart
  * starts it only when RegistryAccess.UseProxyService is set. OnStop and suspend notifications
  * release it through StopProxyServer, and resume notifications restart it by stopping and then
  * starting. StartProxyServer and StopProxyServer are the only places that set proxy, and both
@@ -34,7 +34,7 @@ namespace ValmeTia
         /// <summary>
         /// The implemented proxy
         /// </summary>
-        protected UsbWebSrv2 proxy;
+        protected UsbWebServiceHost proxy;
 
         /// <summary>
         /// Clean up any resources being used.
@@ -115,7 +115,7 @@ namespace ValmeTia
                 DebugLogging.EventLog = EventLog;
                 // proxy is assigned before startService runs, so if starting throws, the instance
                 // is still held and StopProxyServer will call stopService on it.
-                proxy = new UsbWebSrv2 ( );
+                proxy = new UsbWebServiceHost ( );
                 proxy.startService ( port );
                 EventLog.WriteEntry ( "Started Proxy server");
                 }

@@ -1,0 +1,134 @@
+/*
+ * What the tests run beside the project's code: a registry, an event log and a device folder of
+ * their own, a local web server that plays the clock's pages, and the time clock stand-in.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TimeClock.Tests
+{
+    public static class Hosts
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "timeclock-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string Repo = FindRepo();
+        public static readonly string Pages = Path.Combine(Root, "www");
+        public static readonly string EventLogDir = Path.Combine(Root, "eventlog");
+        public static readonly byte[] BigPage = new byte[20000];
+        static Process webServer;
+        static int webPort;
+
+        static Hosts()
+        {
+            Directory.CreateDirectory(Pages);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogDir);
+            Environment.SetEnvironmentVariable("HID_DEVICE_DIR", Path.Combine(Root, "devices"));
+            new Random(7).NextBytes(BigPage);
+            File.WriteAllBytes(Path.Combine(Pages, "big.bin"), BigPage);
+        }
+
+        static string FindRepo()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs")))
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return dir;
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static Process Python(string args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("python3", args) { UseShellExecute = false };
+            return Process.Start(info);
+        }
+
+        /// <summary>Starts the web server once, then the time clock stand-in (plugged in).</summary>
+        public static Process PlugDevice()
+        {
+            if (webServer == null)
+            {
+                webPort = FreePort();
+                webServer = Python("-m http.server " + webPort + " --bind 127.0.0.1 --directory " + Pages);
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => webServer.Kill();
+                WaitFor(() => CanConnect(webPort));
+            }
+            Process device = Python(Path.Combine(Repo, "stubs", "timeclock_device.py") + " 127.0.0.1:" + webPort);
+            WaitFor(() => File.Exists(Path.Combine(Root, "devices", "04d8_fdf1.sock")));
+            return device;
+        }
+
+        /// <summary>Stops the time clock stand-in as an unplug does.</summary>
+        public static void Unplug(Process device)
+        {
+            Signal(device, "TERM");
+            device.WaitForExit(5000);
+        }
+
+        public static void Signal(Process process, string signal)
+        {
+            Process.Start("kill", "-" + signal + " " + process.Id).WaitForExit();
+        }
+
+        public static bool CanConnect(int port)
+        {
+            try
+            {
+                using (TcpClient client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        public static byte[] Get(int port, string page)
+        {
+            using (WebClient client = new WebClient())
+                return client.DownloadData("http://127.0.0.1:" + port + "/" + page);
+        }
+
+        /// <summary>Waits up to 20 s for condition; false when it never held.</summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+                Thread.Sleep(100);
+            return condition();
+        }
+
+        /// <summary>Waits until the proxy on port serves the big page byte for byte.</summary>
+        public static bool Serves(int port)
+        {
+            return WaitFor(() =>
+            {
+                try
+                {
+                    return Get(port, "big.bin").SequenceEqual(BigPage);
+                }
+                catch (WebException)
+                {
+                    return false;
+                }
+            });
+        }
+    }
+}
