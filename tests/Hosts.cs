@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,6 +34,12 @@ namespace TimeClock.Tests
             Environment.SetEnvironmentVariable("HID_DEVICE_DIR", Path.Combine(Root, "devices"));
             new Random(7).NextBytes(BigPage);
             File.WriteAllBytes(Path.Combine(Pages, "big.bin"), BigPage);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                if (webServer != null)
+                    webServer.Kill();
+                Directory.Delete(Root, true);
+            };
         }
 
         static string FindRepo()
@@ -41,6 +48,13 @@ namespace TimeClock.Tests
             while (!Directory.Exists(Path.Combine(dir, "stubs")))
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             return dir;
+        }
+
+        /// <summary>Saves this process's registry writes now; Mono saves them 3 s later, and other processes read the file.</summary>
+        public static void FlushRegistry()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\ObraTra\\Web Proxy Service"))
+                key.Flush();
         }
 
         public static int FreePort()
@@ -65,7 +79,6 @@ namespace TimeClock.Tests
             {
                 webPort = FreePort();
                 webServer = Python("-m http.server " + webPort + " --bind 127.0.0.1 --directory " + Pages);
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => webServer.Kill();
                 WaitFor(() => CanConnect(webPort));
             }
             Process device = Python(Path.Combine(Repo, "stubs", "timeclock_device.py") + " 127.0.0.1:" + webPort);
@@ -87,32 +100,47 @@ namespace TimeClock.Tests
 
         public static bool CanConnect(int port)
         {
+            TcpClient client;
+            bool connected = CanConnect(port, out client);
+            if (connected)
+                client.Close();
+            return connected;
+        }
+
+        public static bool CanConnect(int port, out TcpClient client)
+        {
+            client = new TcpClient();
             try
             {
-                using (TcpClient client = new TcpClient())
-                {
-                    client.Connect(IPAddress.Loopback, port);
-                    return true;
-                }
+                client.Connect(IPAddress.Loopback, port);
+                return true;
             }
             catch (SocketException)
             {
+                client.Close();
                 return false;
             }
         }
 
         public static byte[] Get(int port, string page)
         {
-            using (WebClient client = new WebClient())
-                return client.DownloadData("http://127.0.0.1:" + port + "/" + page);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + "/" + page);
+            request.Timeout = request.ReadWriteTimeout = 10000;
+            using (WebResponse response = request.GetResponse())
+            using (MemoryStream body = new MemoryStream())
+            {
+                response.GetResponseStream().CopyTo(body);
+                return body.ToArray();
+            }
         }
 
         /// <summary>Waits up to 20 s for condition; false when it never held.</summary>
         public static bool WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 200 && !condition(); i++)
-                Thread.Sleep(100);
-            return condition();
+            for (int i = 0; i < 200; i++, Thread.Sleep(100))
+                if (condition())
+                    return true;
+            return false;
         }
 
         /// <summary>Waits until the proxy on port serves the big page byte for byte.</summary>
@@ -124,7 +152,7 @@ namespace TimeClock.Tests
                 {
                     return Get(port, "big.bin").SequenceEqual(BigPage);
                 }
-                catch (WebException)
+                catch (Exception e) when (e is WebException || e is IOException)
                 {
                     return false;
                 }

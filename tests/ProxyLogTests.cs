@@ -20,6 +20,8 @@ namespace TimeClock.Tests
             using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
                 Console.SetOut(console);
+                DebugLogging.RunLevel = 3;
+                DebugLogging.EventLog = null;
                 DebugLogging.UDPPort = ((IPEndPoint)listener.Client.LocalEndPoint).Port;
                 DebugLogging.EnableUDPPort = true;
                 try

@@ -46,16 +46,17 @@ namespace WebProxyControllerLib
 		// shut_down
 		public void shut_down()
 		{
-            if (_objSocket != null)
+            // Taken once: close_sock_connections may shut a proxy down while close_socket does.
+            Socket objSocket = Interlocked.Exchange(ref _objSocket, null);
+            if (objSocket != null)
             {
-                _objSocket.Shutdown(SocketShutdown.Both);
-                _objSocket.Close();
-                _objSocket = null;
+                objSocket.Shutdown(SocketShutdown.Both);
+                objSocket.Close();
             }
 			
             if (_threadvarSocketReader != null)
             {
-                _threadvarSocketReader.Join(400);
+                _threadvarSocketReader?.Join(400);
                 _threadvarSocketReader = null;
             }
             

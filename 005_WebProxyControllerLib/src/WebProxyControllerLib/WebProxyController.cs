@@ -75,7 +75,7 @@ namespace WebProxyControllerLib
                 _threadvarSocketDataProcessing.Abort();
                 if (_threadvarSocketDataProcessing != null)
                 {
-                    _threadvarSocketDataProcessing.Join(250);
+                    _threadvarSocketDataProcessing?.Join(250);
                     _threadvarSocketDataProcessing = null;
                 }
             }
@@ -89,7 +89,7 @@ namespace WebProxyControllerLib
                 _threadvarUsbDataProcessing.Abort();
                 if (_threadvarUsbDataProcessing != null)
                 {
-                    _threadvarUsbDataProcessing.Join(250);
+                    _threadvarUsbDataProcessing?.Join(250);
                     _threadvarUsbDataProcessing = null;
                 }
             }
@@ -236,7 +236,7 @@ namespace WebProxyControllerLib
                 _threadvarSocketDataProcessing.Abort();
                 if (_threadvarSocketDataProcessing != null)
                 {
-                    _threadvarSocketDataProcessing.Join(250);
+                    _threadvarSocketDataProcessing?.Join(250);
                     _threadvarSocketDataProcessing = null;
                 }
             }
@@ -250,7 +250,7 @@ namespace WebProxyControllerLib
                 _threadvarUsbDataProcessing.Abort();
                 if (_threadvarUsbDataProcessing != null)
                 {
-                    _threadvarUsbDataProcessing.Join(250);
+                    _threadvarUsbDataProcessing?.Join(250);
                     _threadvarUsbDataProcessing = null;
                 }
             }

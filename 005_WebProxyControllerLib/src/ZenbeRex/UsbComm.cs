@@ -109,7 +109,7 @@ namespace ZenbeRex
             _bShuttingDown = true;
             if (_threadvarDeviceMonitor != null)
             {
-                _threadvarDeviceMonitor.Join(2000);
+                _threadvarDeviceMonitor?.Join(2000);
             }
 
             disconnect_device();
@@ -117,14 +117,14 @@ namespace ZenbeRex
             if (_threadvarGetUsbData != null)
             {
                 _areDeviceReady.Set();
-                _threadvarGetUsbData.Join(500);
+                _threadvarGetUsbData?.Join(500);
             }
 
             if (_threadvarSendQueuedPackets != null)
             {
                 _areDeviceReady.Set();
                 _areOutQueueHasPackets.Set();
-                _threadvarSendQueuedPackets.Join(500);
+                _threadvarSendQueuedPackets?.Join(500);
                 _threadvarSendQueuedPackets = null;
             }
         }
