@@ -32,6 +32,9 @@ namespace TimeClock.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogDir);
             Environment.SetEnvironmentVariable("HID_DEVICE_DIR", Path.Combine(Root, "devices"));
+            Environment.SetEnvironmentVariable("SERVICE_TABLE", Path.Combine(Root, "services.table"));
+            Environment.SetEnvironmentVariable("WMI_STATE_FILE", Path.Combine(Root, "wmi.state"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "netstat") + ":" + Environment.GetEnvironmentVariable("PATH"));
             new Random(7).NextBytes(BigPage);
             File.WriteAllBytes(Path.Combine(Pages, "big.bin"), BigPage);
             AppDomain.CurrentDomain.ProcessExit += (s, e) =>

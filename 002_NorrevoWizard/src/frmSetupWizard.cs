@@ -402,6 +402,7 @@ namespace NorrevoWizard
 			{
                 // The registry is written before StartProxyService runs.
                 ProxyLog.RegistryAccess.UseProxyService = true;
+                ProxyLog.RegistryAccess.WebProxyPort = proxyPortToUse;
 				switch (ComMode)
 				{
 					case CommunicationMode.COMM_USB:

@@ -1,0 +1,9 @@
+namespace NorrevoWizard
+{
+	/// <summary>
+	/// The wizard control of frmSetupWizard.
+	/// </summary>
+	public class NorrevoWizardForm : UtilityLibrary.Wizards.WizardForm
+	{
+	}
+}
