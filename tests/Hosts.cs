@@ -18,7 +18,7 @@ namespace TimeClock.Tests
 {
     public static class Hosts
     {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "timeclock-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "timeclock-tests");
         public static readonly string Repo = FindRepo();
         public static readonly string Pages = Path.Combine(Root, "www");
         public static readonly string EventLogDir = Path.Combine(Root, "eventlog");
@@ -28,6 +28,8 @@ namespace TimeClock.Tests
 
         static Hosts()
         {
+            if (Directory.Exists(Root))
+                Directory.Delete(Root, true);
             Directory.CreateDirectory(Pages);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogDir);
@@ -37,12 +39,6 @@ namespace TimeClock.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "netstat") + ":" + Environment.GetEnvironmentVariable("PATH"));
             new Random(7).NextBytes(BigPage);
             File.WriteAllBytes(Path.Combine(Pages, "big.bin"), BigPage);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-            {
-                if (webServer != null)
-                    webServer.Kill();
-                Directory.Delete(Root, true);
-            };
         }
 
         static string FindRepo()
@@ -69,22 +65,17 @@ namespace TimeClock.Tests
             return port;
         }
 
-        public static Process Python(string args)
-        {
-            ProcessStartInfo info = new ProcessStartInfo("python3", args) { UseShellExecute = false };
-            return Process.Start(info);
-        }
-
         /// <summary>Starts the web server once, then the time clock stand-in (plugged in).</summary>
         public static Process PlugDevice()
         {
             if (webServer == null)
             {
                 webPort = FreePort();
-                webServer = Python("-m http.server " + webPort + " --bind 127.0.0.1 --directory " + Pages);
+                // The web server ends with this process: it serves until its standard input closes.
+                webServer = Process.Start(new ProcessStartInfo("python3", "-c \"import functools, http.server, sys, threading; server = http.server.ThreadingHTTPServer(('127.0.0.1', " + webPort + "), functools.partial(http.server.SimpleHTTPRequestHandler, directory='" + Pages + "')); threading.Thread(target=server.serve_forever, daemon=True).start(); sys.stdin.read()\"") { UseShellExecute = false, RedirectStandardInput = true });
                 WaitFor(() => CanConnect(webPort));
             }
-            Process device = Python(Path.Combine(Repo, "stubs", "timeclock_device.py") + " 127.0.0.1:" + webPort);
+            Process device = Process.Start(new ProcessStartInfo("python3", Path.Combine(Repo, "stubs", "timeclock_device.py") + " 127.0.0.1:" + webPort) { UseShellExecute = false });
             WaitFor(() => File.Exists(Path.Combine(Root, "devices", "04d8_fdf1.sock")));
             return device;
         }
