@@ -52,7 +52,7 @@ namespace TimeClock.Tests
         }
 
         [Fact]
-        public void Unplug_ClosesTheListener_AndPlugginBackInRestartsTheProxy()
+        public void Unplug_ClosesTheListener_AndPluggingBackInRestartsTheProxy()
         {
             Assert.True(Hosts.Serves(port));
             Hosts.Unplug(device);
