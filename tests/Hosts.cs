@@ -65,8 +65,8 @@ namespace TimeClock.Tests
             return port;
         }
 
-        /// <summary>Starts the web server once, then the time clock stand-in (plugged in).</summary>
-        public static Process PlugDevice()
+        /// <summary>Starts the web server once, then the time clock stand-in (plugged in), or script, which runs it.</summary>
+        public static Process PlugDevice(string script = null)
         {
             if (webServer == null)
             {
@@ -75,9 +75,21 @@ namespace TimeClock.Tests
                 webServer = Process.Start(new ProcessStartInfo("python3", "-c \"import functools, http.server, sys, threading; server = http.server.ThreadingHTTPServer(('127.0.0.1', " + webPort + "), functools.partial(http.server.SimpleHTTPRequestHandler, directory='" + Pages + "')); threading.Thread(target=server.serve_forever, daemon=True).start(); sys.stdin.read()\"") { UseShellExecute = false, RedirectStandardInput = true });
                 WaitFor(() => CanConnect(webPort));
             }
-            Process device = Process.Start(new ProcessStartInfo("python3", Path.Combine(Repo, "stubs", "timeclock_device.py") + " 127.0.0.1:" + webPort) { UseShellExecute = false });
+            Process device = Process.Start(new ProcessStartInfo("python3", (script ?? Path.Combine(Repo, "stubs", "timeclock_device.py")) + " 127.0.0.1:" + webPort) { UseShellExecute = false });
             WaitFor(() => File.Exists(Path.Combine(Root, "devices", "04d8_fdf1.sock")));
             return device;
+        }
+
+        /// <summary>A time clock that sends one report with bad marker bytes just before it acknowledges its first stream.</summary>
+        public static string NoisyDevice()
+        {
+            string script = Path.Combine(Root, "noisy_device.py");
+            File.WriteAllText(script, "import sys\nsys.path.insert(0, '" + Path.Combine(Repo, "stubs") + "')\nimport timeclock_device as device\n\n"
+                + "class Noisy(device.TimeClock):\n    noisy = True\n\n    def received(self, packet):\n"
+                + "        if self.noisy and packet[4] == device.OPEN_STREAM:\n            self.noisy = False\n"
+                + "            self.send(bytes([0x01, 0x38, 0x00, 0x00]) + bytes(57))\n        super().received(packet)\n\n"
+                + "device.TimeClock = Noisy\ndevice.main()\n");
+            return script;
         }
 
         /// <summary>Stops the time clock stand-in as an unplug does.</summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using UsbWebServiceNS;
+using WebProxyControllerLib;
 using Xunit;
 using ZenbeRex;
 
@@ -72,6 +73,26 @@ namespace TimeClock.Tests
             Assert.True(Printed("******************* OnPeerSessionRestarted!"));
             Assert.True(Started(2));
             Assert.True(Hosts.Serves(port));
+        }
+
+        [Fact]
+        public void AReportWithBadMarkerBytes_IsSkipped_AndTheProxyGoesOnServing()
+        {
+            // The controller alone: no host restarts it on the error.
+            host.stopService();
+            Hosts.Unplug(device);
+            device = Hosts.PlugDevice(Hosts.NoisyDevice());
+            WebProxyController proxy = new WebProxyController(port);
+            proxy.startService();
+            try
+            {
+                Assert.True(Hosts.Serves(port));
+                Assert.True(Printed("ErrorOccur: get_packet_report() return 0"));
+            }
+            finally
+            {
+                proxy.stopService();
+            }
         }
 
         [Fact]

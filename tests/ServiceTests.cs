@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
@@ -97,6 +98,12 @@ namespace TimeClock.Tests
             Assert.False(Hosts.CanConnect(port));
             Assert.Equal(3, Logged("Started Proxy server"));
             Assert.Equal(3, Logged("Stopped Proxy server"));
+
+            // A resume with UseProxyService off starts no proxy.
+            RegistryAccess.UseProxyService = false;
+            service.Power(PowerBroadcastStatus.ResumeAutomatic);
+            service.Stop();
+            Assert.Equal(3, Logged("Started Proxy server"));
         }
 
         [Fact]
@@ -114,9 +121,12 @@ namespace TimeClock.Tests
         {
             UsbWebService launcher = new UsbWebService();
             string saved = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             try
             {
+                // A folder without UsbWebProxyApp.exe: the start fails for the caller to see.
+                Directory.SetCurrentDirectory(Hosts.Root);
+                Assert.Throws<Win32Exception>(() => launcher.startService());
+                Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
                 launcher.startService();
             }
             finally

@@ -37,7 +37,7 @@ namespace TimeClock.Tests
                 form.Dispose();
             File.Delete(Shortcut);
             File.Delete(Launcher);
-            if (File.Exists(ServiceLock))
+            if (File.Exists(ServiceLock) && Hosts.WaitFor(TakesStop))
                 Process.Start("kill", File.ReadAllText(ServiceLock).Trim()).WaitForExit();
         }
 
@@ -103,6 +103,19 @@ namespace TimeClock.Tests
             return File.Exists(ServiceLock) && Directory.Exists("/proc/" + File.ReadAllText(ServiceLock).Trim());
         }
 
+        static void RunService()
+        {
+            Process.Start("mono-service", "-l:" + ServiceLock + " " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValmeTia.exe")).WaitForExit();
+            Assert.True(Hosts.WaitFor(TakesStop));
+        }
+
+        /// <summary>Stopped before it catches SIGTERM (SigCgt bit 15), the service would leave its lock file behind.</summary>
+        static bool TakesStop()
+        {
+            return ServiceRunning() && File.ReadAllLines("/proc/" + File.ReadAllText(ServiceLock).Trim() + "/status")
+                .Any(line => line.StartsWith("SigCgt:") && (Convert.ToInt64(line.Substring(7).Trim(), 16) & 0x4000) != 0);
+        }
+
         static void Registry(bool useProxyService)
         {
             RegistryAccess.UseProxyService = useProxyService;
@@ -114,8 +127,7 @@ namespace TimeClock.Tests
         public void Opening_StopsTheService_ListsPciAdapters_PicksAFreePort_AndRestoresTheLastChoice()
         {
             Registry(false);
-            Process.Start("mono-service", "-l:" + ServiceLock + " " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValmeTia.exe")).WaitForExit();
-            Assert.True(Hosts.WaitFor(ServiceRunning));
+            RunService();
             Open();
             Assert.False(ServiceRunning());
             string[] pciAdapters = Directory.GetDirectories("/sys/class/net").Where(n => Directory.Exists(Path.Combine(n, "device")) && ReadLink(Path.Combine(n, "device")).StartsWith("/sys/devices/pci")).Select(Path.GetFileName).ToArray();
@@ -128,6 +140,20 @@ namespace TimeClock.Tests
             Click("back");
             Assert.Equal(Field<WizardPageBase>("wizWelcomePage"), Page);
             form.Dispose();
+
+            // Slow WMI: the adapter queries read the state file only when it is written, after Next.
+            string state = Environment.GetEnvironmentVariable("WMI_STATE_FILE");
+            Process.Start("mkfifo", state).WaitForExit();
+            Process.Start("sh", "-c \"sleep 1; : > " + state + "; sleep 0.5; : > " + state + "\"");
+            form = new frmSetupWizard();
+            form.Show();
+            Thread ui = Thread.CurrentThread;
+            using (new System.Threading.Timer(_ => ui.Interrupt(), null, 20000, Timeout.Infinite))
+                Click("next");
+            Assert.Equal(Field<WizardPageBase>("wizChooseYourConnection"), Page);
+            Assert.Equal(pciAdapters.Length, Field<ComboBox>("comboNICs").Items.Count);
+            form.Dispose();
+            File.Delete(state);
 
             Registry(true);
             TcpListener web = new TcpListener(IPAddress.Any, 80);
@@ -145,14 +171,18 @@ namespace TimeClock.Tests
         }
 
         [Fact]
-        public void Cancel_AsksForConfirmation_AndClosesOnYes()
+        public void Cancel_AsksForConfirmation_AndClosesOnYes_RestartingTheServiceStillInUse()
         {
+            Registry(true);
+            RunService();
             Open();
+            Assert.False(ServiceRunning());
             Click("cancel", "No");
             Assert.Equal("Time Clock Setup Wizard", lastMessage);
             Assert.True(form.Visible);
             Click("cancel", "Yes");
             Assert.True(form.IsDisposed || !form.Visible);
+            Assert.True(ServiceRunning());
         }
 
         [Fact]

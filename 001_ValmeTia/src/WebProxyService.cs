@@ -2,8 +2,9 @@
  * Runs as a Windows service that holds at most one UsbWebServiceHost instance in the proxy field. OnStart
  * starts it only when RegistryAccess.UseProxyService is set. OnStop and suspend notifications
  * release it through StopProxyServer, and resume notifications restart it by stopping and then
- * starting. StartProxyServer and StopProxyServer are the only places that set proxy, and both
- * swallow exceptions, so a failing proxy never aborts the service callback.
+ * starting, again only when UseProxyService is set. StartProxyServer and StopProxyServer are the
+ * only places that set proxy, and both catch exceptions, so a failing proxy never aborts the
+ * service callback; a failed start is written to the event log.
  */
 using System;
 using System.ComponentModel;
@@ -119,8 +120,9 @@ namespace ValmeTia
                 proxy.startService ( port );
                 EventLog.WriteEntry ( "Started Proxy server");
                 }
-            catch ( Exception )
+            catch ( Exception e )
                 {
+                EventLog.WriteEntry ( "Could not start Proxy server: " + e.Message, System.Diagnostics.EventLogEntryType.Error );
                 }
             }
 
@@ -167,11 +169,14 @@ namespace ValmeTia
             switch ( powerStatus )
                 {
                 // On any resume the proxy is stopped first, so a leftover instance is released,
-                // and then it is started again on the configured port.
+                // and then, as in OnStart, started again only when UseProxyService is set.
                 case ( PowerBroadcastStatus.ResumeAutomatic ):
                 case ( PowerBroadcastStatus.ResumeCritical ):
                     StopProxyServer ( );
-                    StartProxyServer ( );
+                    if ( RegistryAccess.UseProxyService )
+                        {
+                        StartProxyServer ( );
+                        }
                     break;
                 case ( PowerBroadcastStatus.Suspend ):
                     StopProxyServer ( );
@@ -184,7 +189,10 @@ namespace ValmeTia
 
                 case ( PowerBroadcastStatus.ResumeSuspend ):
                     StopProxyServer ( );
-                    StartProxyServer ( );
+                    if ( RegistryAccess.UseProxyService )
+                        {
+                        StartProxyServer ( );
+                        }
                     break;
                 default:
                     break;

@@ -6,7 +6,7 @@
  * between pages by offsets computed from the page list. The proxy service is stopped when the form
  * is built and, for USB or serial, restarted on Finish after the choice is written to the registry
  * and the desktop shortcut is placed; direct Ethernet instead gives the chosen adapter a static
- * address.
+ * address. A wizard closed another way restarts it when the registry still uses the proxy.
  */
 using System;
 using System.Net;
@@ -492,7 +492,12 @@ namespace NorrevoWizard
 		/// </summary>
 		protected void SetupChooseYourConnectionPage()
 		{
-			thrLoadNICs.Join();
+			// The form's messages run while it waits, so the loader thread's Invoke calls on
+			// comboNICs can finish.
+			while (!thrLoadNICs.Join(50))
+			{
+				Application.DoEvents();
+			}
 
 			if (!blnEthernetEnabled)
 			{
@@ -610,7 +615,7 @@ namespace NorrevoWizard
                     // including those with no ID, are left out.
                     if (moPhysical.Properties["PNPDeviceID"].Value.ToString().StartsWith(@"PCI"))
 					{
-                        htComboManagement.Add(comboNICs.Items.Add(moPhysical.Properties["Name"].Value), moPhysical.Properties["Index"].Value);
+                        htComboManagement.Add(ComboNICItemAdd((string)moPhysical.Properties["Name"].Value), moPhysical.Properties["Index"].Value);
 					}
 				}
 			}
@@ -687,6 +692,19 @@ namespace NorrevoWizard
 		}
 
 		/// <summary>
+		/// However the wizard closes, the service it stopped on opening runs again while the
+		/// registry still says the proxy is used; after a USB Finish it is already running.
+		/// </summary>
+		protected override void OnClosed(System.EventArgs e)
+		{
+			if (ProxyLog.RegistryAccess.UseProxyService)
+			{
+				StartProxyService();
+			}
+			base.OnClosed(e);
+		}
+
+		/// <summary>
 		/// Supplies the text of the cancel confirmation, which appears because ShowCancelConfirm is
 		/// set.
 		/// </summary>
@@ -734,7 +752,7 @@ namespace NorrevoWizard
 				switch(ComMode)
 				{
 					case CommunicationMode.COMM_ETHERNET_DIRECT:
-						e.Step = SetNextWizardForm(e.CurrentPage, wizDirectConnectEthernet, true);
+						e.Step = SetNextWizardForm(e.CurrentPage, wizDirectConnectEthernet2, true);
 						break;					
 					case CommunicationMode.COMM_USB:
 						// USB skips straight from the selection page to the finish page, so Back

@@ -30,9 +30,13 @@ namespace UsbWebServiceNS
                 _procInst.StartInfo.ErrorDialog = false;
                 _procInst.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 _procInst.Start();
+                // Read so that the child never blocks on a full pipe.
+                _procInst.BeginOutputReadLine();
+                _procInst.BeginErrorReadLine();
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -51,6 +55,8 @@ namespace UsbWebServiceNS
             }
             finally
             {
+                if (_procInst != null)
+                    _procInst.Dispose();
                 _procInst = null;
             }
         }

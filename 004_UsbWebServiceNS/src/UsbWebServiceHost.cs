@@ -13,6 +13,7 @@ namespace UsbWebServiceNS
         private AutoResetEvent _areEventProcessing = new AutoResetEvent(false);
         private Queue<int> _eventQ = new Queue<int>();
         private Object _qlock = new Object();
+        private Object _wpcLock = new Object();     // held while the proxy restarts or stops
 
         private int _httpPort = 80;
 
@@ -27,8 +28,11 @@ namespace UsbWebServiceNS
                 case 5:
                 case 7:
                 case 13:
-                    stopWebProxy();
-                    startWebProxy();
+                    lock (_wpcLock)
+                    {
+                        stopWebProxy();
+                        startWebProxy();
+                    }
                     break;
             }
         }
@@ -43,7 +47,13 @@ namespace UsbWebServiceNS
                     _areEventProcessing.WaitOne();
                     while (dequeueEvent(ref eventId))
                     {
-                        processEvent(eventId);
+                        try
+                        {
+                            processEvent(eventId);
+                        }
+                        catch (Exception)   // a failed restart does not end event handling
+                        {
+                        }
                     }
                 }
             }
@@ -83,13 +93,16 @@ namespace UsbWebServiceNS
 
         public void stopService()
         {
-            if (_threadvarEventProc != null)
+            lock (_wpcLock)
             {
-                _threadvarEventProc.Abort();
-                _threadvarEventProc = null;
-            }
+                if (_threadvarEventProc != null)
+                {
+                    _threadvarEventProc.Abort();
+                    _threadvarEventProc = null;
+                }
 
-            stopWebProxy();
+                stopWebProxy();
+            }
         }
 
         public void getServiceInfo()

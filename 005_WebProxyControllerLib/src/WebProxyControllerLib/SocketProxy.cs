@@ -50,7 +50,11 @@ namespace WebProxyControllerLib
             Socket objSocket = Interlocked.Exchange(ref _objSocket, null);
             if (objSocket != null)
             {
-                objSocket.Shutdown(SocketShutdown.Both);
+                try
+                {
+                    objSocket.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException) { } // the remote side has already gone
                 objSocket.Close();
             }
 			

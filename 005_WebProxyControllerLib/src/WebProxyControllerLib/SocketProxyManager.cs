@@ -127,15 +127,15 @@ namespace WebProxyControllerLib
 
         public bool start_socket_proxy(uint connectionNum)
         {
-            if (_slSocketProxies[connectionNum] == null)
-            {
-                string msg = string.Format("  sockproxymgr:: cannot find connectionNum: " + connectionNum.ToString());
-                GVars.PrintDebugMsg(msg);
-                 return false;
-            }
-
             lock (_ThreadLock)
             {
+                if (_slSocketProxies[connectionNum] == null)
+                {
+                    string msg = string.Format("  sockproxymgr:: cannot find connectionNum: " + connectionNum.ToString());
+                    GVars.PrintDebugMsg(msg);
+                    return false;
+                }
+
                 _slSocketProxies[connectionNum].start_up();
             }
             return true;

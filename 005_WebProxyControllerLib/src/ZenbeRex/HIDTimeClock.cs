@@ -33,9 +33,9 @@ namespace ZenbeRex
         private const int ReportSize = 61;
 
         /// <summary>
-        /// Stays empty until connect_device fills it from HidD_GetHidGuid. Every GetDeviceHandle
-        /// call, including the one inside get_device_status, enumerates with whatever value is
-        /// stored here.
+        /// Filled from HidD_GetHidGuid by the constructor, and again by connect_device. Every
+        /// GetDeviceHandle call, including the one inside get_device_status, enumerates with the
+        /// value stored here.
         /// </summary>
         private Guid guidHID = Guid.Empty;
         /// <summary>
@@ -83,6 +83,7 @@ namespace ZenbeRex
             if (disposing)
             {
                 this.disconnect_device();
+                this._areDeviceReady.Close();
             }
         }
 
@@ -91,6 +92,7 @@ namespace ZenbeRex
         #region Base Class Helper Methods
         protected HIDTimeClock()
         {
+            HIDImports.HidD_GetHidGuid(out guidHID);
         }
         #endregion
 
@@ -160,7 +162,8 @@ namespace ZenbeRex
         }
 
         /// <summary>
-        /// Returns -1 if not connected or if any exception is thrown, and 0 otherwise.
+        /// Returns -1 if not connected, if the device refuses the report or if any exception is
+        /// thrown, and 0 otherwise.
         /// </summary>
         protected int write_packet_report(byte[] report)
         {
@@ -178,7 +181,10 @@ namespace ZenbeRex
                 {
                     // Sends the first ReportSize bytes through the raw handle as an output report,
                     // bypassing mStream and its buffer.
-                    HIDImports.HidD_SetOutputReport(mHandle.DangerousGetHandle(), report, (uint)ReportSize);
+                    if (!HIDImports.HidD_SetOutputReport(mHandle.DangerousGetHandle(), report, (uint)ReportSize))
+                    {
+                        result = -1;
+                    }
                 }
                 else
                 {

@@ -124,6 +124,7 @@ namespace ZenbeRex
             {
                 _areDeviceReady.Set();
                 _areOutQueueHasPackets.Set();
+                _areWaitAck.Set();
                 _threadvarSendQueuedPackets?.Join(500);
                 _threadvarSendQueuedPackets = null;
             }
@@ -176,8 +177,8 @@ namespace ZenbeRex
         /// </summary>
         public void on_device_disconnect()
         {
-            _inboundPacketQ.Clear();
-            _outboundPacketQ.Clear();
+            lock (_lockInQ) _inboundPacketQ.Clear();
+            lock (_lockOutQ) _outboundPacketQ.Clear();
             _areDeviceReady.Reset();
             _areOutQueueHasPackets.Reset();
             _areWaitAck.Reset();
@@ -356,7 +357,7 @@ namespace ZenbeRex
                         {
                             ErrorOccur((int)EErrorTypeT.kErrorPacketInvalid, 
                                        "ErrorOccur: get_packet_report() return " + ret);
-                            break;
+                            continue;
                         }
 
                         if (packet.packetType == (byte)EMsgType.kMsgTypeAck)
@@ -384,7 +385,10 @@ namespace ZenbeRex
                 // swallow exception
                 GVars.PrintDebugMsg("UsbComm:: Thread Get Usb Data Aborted Exception");
             }
-            catch (Exception ) { }
+            catch (Exception )
+            {
+                ErrorOccur((int)EErrorTypeT.kErrorGetPacketReport, "ErrorOccur: threadfnGetUsbData exception");
+            }
             finally {
                 GVars.PrintDebugMsg(" Thread Get USB Data Exiting");
                 _threadvarGetUsbData = null;
