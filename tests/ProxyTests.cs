@@ -86,8 +86,9 @@ namespace TimeClock.Tests
             proxy.startService();
             try
             {
-                Assert.True(Hosts.Serves(port));
+                Assert.True(Hosts.WaitFor(() => Hosts.CanConnect(port)));
                 Assert.True(Printed("ErrorOccur: get_packet_report() return 0"));
+                Assert.Equal(Hosts.BigPage, Hosts.Get(port, "big.bin"));
             }
             finally
             {
