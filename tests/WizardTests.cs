@@ -147,6 +147,7 @@ namespace TimeClock.Tests
             Process.Start("sh", "-c \"sleep 1; : > " + state + "; sleep 0.5; : > " + state + "\"");
             form = new frmSetupWizard();
             form.Show();
+            IntPtr comboHandle = Field<ComboBox>("comboNICs").Handle; // made at once, as by a wizard control that holds every page
             Thread ui = Thread.CurrentThread;
             using (new System.Threading.Timer(_ => ui.Interrupt(), null, 20000, Timeout.Infinite))
                 Click("next");
