@@ -80,13 +80,13 @@ namespace TimeClock.Tests
             return device;
         }
 
-        /// <summary>A time clock that sends one report with bad marker bytes just before it acknowledges its first stream.</summary>
+        /// <summary>A time clock that sends one report with bad marker bytes just before it acknowledges the proxy's first RESTART.</summary>
         public static string NoisyDevice()
         {
             string script = Path.Combine(Root, "noisy_device.py");
             File.WriteAllText(script, "import sys\nsys.path.insert(0, '" + Path.Combine(Repo, "stubs") + "')\nimport timeclock_device as device\n\n"
                 + "class Noisy(device.TimeClock):\n    noisy = True\n\n    def received(self, packet):\n"
-                + "        if self.noisy and packet[4] == device.OPEN_STREAM:\n            self.noisy = False\n"
+                + "        if self.noisy and packet[4] == device.RESTART:\n            self.noisy = False\n"
                 + "            self.send(bytes([0x01, 0x38, 0x00, 0x00]) + bytes(57))\n        super().received(packet)\n\n"
                 + "device.TimeClock = Noisy\ndevice.main()\n");
             return script;
