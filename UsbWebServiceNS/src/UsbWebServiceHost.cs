@@ -25,9 +25,9 @@ namespace UsbWebServiceNS
         {
             switch (eventId)
             {
-                case 5:
-                case 7:
-                case 13:
+                case WebProxyControllerLib.WebProxyController.EVNT_PEER_SESSION_RESTARTED:
+                case WebProxyControllerLib.WebProxyController.EVNT_USBDEV_CONNECTED:
+                case WebProxyControllerLib.WebProxyController.EVNT_ERROR_OCCURS:
                     lock (_wpcLock)
                     {
                         stopWebProxy();
