@@ -283,7 +283,7 @@ namespace NorrevoWizard
 
 			if (comboSerialPorts.Items.Contains(ProxyLog.RegistryAccess.SerialPort))
 			{
-				comboSerialPorts.SelectedItem = (string)ProxyLog.RegistryAccess.SerialPort;
+				comboSerialPorts.SelectedItem = ProxyLog.RegistryAccess.SerialPort;
 			}
 		}
 

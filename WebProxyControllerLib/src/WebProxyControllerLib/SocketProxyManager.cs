@@ -52,7 +52,7 @@ namespace WebProxyControllerLib
                 {
                     SocketProxy newConnection = new SocketProxy(SocketToSetup, nextConnection);
 
-                    _slSocketProxies[(int)nextConnection] = newConnection;
+                    _slSocketProxies[nextConnection] = newConnection;
 
                     _socketProxyCount++;
                     checkAvailConnection();
@@ -179,7 +179,7 @@ namespace WebProxyControllerLib
 
             lock (_ThreadLock)
             {
-                cnt = _slSocketProxies[(int)connectionNum].get_data(outbuf);
+                cnt = _slSocketProxies[connectionNum].get_data(outbuf);
             }
 
             return cnt;

@@ -346,7 +346,7 @@ namespace WebProxyControllerLib
                     {
                         // trim to the reported data length
                         bytarrData = new byte[packet.dataLen];
-                        Buffer.BlockCopy(packet.data, 0, bytarrData, 0, (int)packet.dataLen);
+                        Buffer.BlockCopy(packet.data, 0, bytarrData, 0, packet.dataLen);
                     }
 
                     // send o ut through http socket

@@ -181,7 +181,7 @@ namespace ZenbeRex
                 {
                     // Sends the first ReportSize bytes through the raw handle as an output report,
                     // bypassing mStream and its buffer.
-                    if (!HIDImports.HidD_SetOutputReport(mHandle.DangerousGetHandle(), report, (uint)ReportSize))
+                    if (!HIDImports.HidD_SetOutputReport(mHandle.DangerousGetHandle(), report, ReportSize))
                     {
                         result = -1;
                     }

@@ -273,7 +273,7 @@ namespace ZenbeRex
                 int ret;
                 lock (this._lockFixDevice)
                 {
-                    ret = (int)get_device_status();
+                    ret = get_device_status();
                     switch (ret)
                     {
                         case (int)EDeviceNotificationT.kDeviceCannotOpen:
@@ -573,7 +573,7 @@ namespace ZenbeRex
             case (int)EErrorTypeT.kErrorGetPacketReport: // fix device
                 // if the status is not not connected, we take it as a device disconnected
                 // error in GetPacketReport, we do not care about other situation now
-                ret = (int)get_device_status();
+                ret = get_device_status();
                 if (ret == (int)EDeviceNotificationT.kDeviceNotConnected)
                 {
 				    return ;
