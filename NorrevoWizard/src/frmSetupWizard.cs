@@ -598,13 +598,13 @@ namespace NorrevoWizard
             ObjectQuery oqConfiguration = new ObjectQuery("Select * from Win32_NetworkAdapterConfiguration");
             ManagementObjectSearcher searchPhysical = new ManagementObjectSearcher(scope, oqPhysical);
             ManagementObjectSearcher searchConfiguration = new ManagementObjectSearcher(scope, oqConfiguration);
-            ManagementOperationObserver offon = new ManagementOperationObserver();
-			offon.Completed +=new CompletedEventHandler(watcher_Completed);
-			offon.ObjectReady +=new ObjectReadyEventHandler(watcher_ObjectReady);
+            ManagementOperationObserver watcher = new ManagementOperationObserver();
+			watcher.Completed +=new CompletedEventHandler(watcher_Completed);
+			watcher.ObjectReady +=new ObjectReadyEventHandler(watcher_ObjectReady);
 			// Closed before the query starts so no callback can read htComboManagement while it is
 			// still being filled.
 			networkDetectLock.Reset();
-			searchConfiguration.Get(offon);
+			searchConfiguration.Get(watcher);
             ManagementObjectCollection mocPhysical = searchPhysical.Get();
 			ComboNICClearItems();
             foreach (ManagementObject moPhysical in mocPhysical)
@@ -871,7 +871,6 @@ namespace NorrevoWizard
 					ObjectQuery oqConfiguration = new ObjectQuery("select DHCPEnabled,IPEnabled,Index from Win32_NetworkAdapterConfiguration where Index=" + index);
                     ManagementObjectSearcher searchConfiguration = new ManagementObjectSearcher(scope, oqConfiguration);
 					ManagementObjectCollection mocConfiguration = searchConfiguration.Get();
-					ManagementObjectCollection.ManagementObjectEnumerator checkAdapter = mocConfiguration.GetEnumerator();
                     foreach (ManagementObject moConfiguration in mocConfiguration)
 					{
 						// An adapter without TCP/IP bound gets no static address, so the user is
