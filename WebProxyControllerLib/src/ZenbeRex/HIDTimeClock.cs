@@ -3,7 +3,7 @@
  * interfaces through SetupAPI, opens it for overlapped read/write, and exchanges fixed-size
  * reports with it. connect_device has to succeed first: it tears down any earlier connection,
  * opens the handle, sizes the input buffers, wraps the handle in an asynchronous FileStream, then
- * sets _isConnected and signals _areDeviceReady. get_packet_report reads through that stream,
+ * sets _isConnected and signals _mreDeviceReady. get_packet_report reads through that stream,
  * while write_packet_report sends through HidD_SetOutputReport on the same handle, and both do
  * nothing while not connected. disconnect_device, also reached through Dispose, closes the stream
  * and then the handle and resets the flag and the event so waiters block again. get_device_status
@@ -61,7 +61,7 @@ namespace ZenbeRex
         /// Manual reset, so it stays signalled for the whole connection and every
         /// waitUntilDeviceReady call returns until a disconnect or a failed connect resets it.
         /// </summary>
-        protected ManualResetEvent _areDeviceReady = new ManualResetEvent(false);
+        protected ManualResetEvent _mreDeviceReady = new ManualResetEvent(false);
         #endregion
 
 
@@ -83,7 +83,7 @@ namespace ZenbeRex
             if (disposing)
             {
                 this.disconnect_device();
-                this._areDeviceReady.Close();
+                this._mreDeviceReady.Close();
             }
         }
 
@@ -102,7 +102,7 @@ namespace ZenbeRex
         /// </summary>
         public void waitUntilDeviceReady()
         {
-            this._areDeviceReady.WaitOne();
+            this._mreDeviceReady.WaitOne();
         }
 
         #region Base Class IO Methods
@@ -256,7 +256,7 @@ namespace ZenbeRex
                 GVars.PrintDebugMsg("*** DEVICE CONNECTED");
                 // Signalled only after the stream and the flag are in place, so threads released
                 // from waitUntilDeviceReady find a usable connection.
-                _areDeviceReady.Set();
+                _mreDeviceReady.Set();
                 return true;
 
             }
@@ -264,7 +264,7 @@ namespace ZenbeRex
             {
                 GVars.PrintDebugMsg("Device Not Found / Disconnected");
                 this._isConnected = false;
-                _areDeviceReady.Reset();
+                _mreDeviceReady.Reset();
                 return false;
             }
             
@@ -301,7 +301,7 @@ namespace ZenbeRex
                 this.mStream = null;
                 this.mHandle = null;
                 this._isConnected = false;
-                this._areDeviceReady.Reset();
+                this._mreDeviceReady.Reset();
             }
         }
         #endregion

@@ -84,7 +84,7 @@ namespace ZenbeRex
             _bShuttingDown = false;
             _inboundPacketQ.Clear();
             _outboundPacketQ.Clear();
-            _areDeviceReady.Reset();
+            _mreDeviceReady.Reset();
             _areOutQueueHasPackets.Reset();
             _areWaitAck.Reset();
             
@@ -116,13 +116,13 @@ namespace ZenbeRex
 
             if (_threadvarGetUsbData != null)
             {
-                _areDeviceReady.Set();
+                _mreDeviceReady.Set();
                 _threadvarGetUsbData?.Join(500);
             }
 
             if (_threadvarSendQueuedPackets != null)
             {
-                _areDeviceReady.Set();
+                _mreDeviceReady.Set();
                 _areOutQueueHasPackets.Set();
                 _areWaitAck.Set();
                 _threadvarSendQueuedPackets?.Join(500);
@@ -179,7 +179,7 @@ namespace ZenbeRex
         {
             lock (_lockInQ) _inboundPacketQ.Clear();
             lock (_lockOutQ) _outboundPacketQ.Clear();
-            _areDeviceReady.Reset();
+            _mreDeviceReady.Reset();
             _areOutQueueHasPackets.Reset();
             _areWaitAck.Reset();
             if (_threadvarSendQueuedPackets != null)
@@ -344,7 +344,7 @@ namespace ZenbeRex
                 while (_bShuttingDown == false)
                 {
                     // block if device not connected
-                    _areDeviceReady.WaitOne();
+                    _mreDeviceReady.WaitOne();
                     if (_bShuttingDown == true)
                     {
                         break;
@@ -406,7 +406,7 @@ namespace ZenbeRex
 
                 while (_bShuttingDown == false && is_connected() == true)
                 {
-                    _areDeviceReady.WaitOne();
+                    _mreDeviceReady.WaitOne();
                     _areOutQueueHasPackets.WaitOne();
                     if (_bShuttingDown == true)
                     {
