@@ -218,11 +218,11 @@ namespace ZenbeRex
                 // [8]  = start of data 
                 packet[0] = 0x01;
                 packet[1] = 0x38;
-                packet[2] = USB_MARKER_BYTE_1;
-                packet[3] = USB_MARKER_BYTE_2;
-                packet[4] = (byte)EMsgType.kMsgTypeWriteData;
-                packet[6] = streamId;
-                packet[7] = (byte)nDataBytes;
+                packet[(int)WpConstsC.kFC_MarkerByte1] = USB_MARKER_BYTE_1;
+                packet[(int)WpConstsC.kFC_MarkerByte2] = USB_MARKER_BYTE_2;
+                packet[(int)WpConstsC.kFC_MsgType] = (byte)EMsgType.kMsgTypeWriteData;
+                packet[(int)WpConstsC.kFC_StreamId] = streamId;
+                packet[(int)WpConstsC.kFC_DataLen] = (byte)nDataBytes;
                 System.Buffer.BlockCopy(data, nOffset, packet, (int)WpConstsC.kDataHeaderLen, nDataBytes);
 
                 nOffset += nDataBytes;
@@ -247,12 +247,12 @@ namespace ZenbeRex
             // [7]  = data length (NOT includind the first 7 bytes)
             packet[0] = 0x01;
             packet[1] = 0x38;
-            packet[2] = USB_MARKER_BYTE_1;
-            packet[3] = USB_MARKER_BYTE_2;
-            packet[4] = msgType;
+            packet[(int)WpConstsC.kFC_MarkerByte1] = USB_MARKER_BYTE_1;
+            packet[(int)WpConstsC.kFC_MarkerByte2] = USB_MARKER_BYTE_2;
+            packet[(int)WpConstsC.kFC_MsgType] = msgType;
             packet[5] = 0;     // 0: msg does not have data; !0: msg has data
-            packet[6] = streamId;
-            packet[7] = 0;     // data len is 0
+            packet[(int)WpConstsC.kFC_StreamId] = streamId;
+            packet[(int)WpConstsC.kFC_DataLen] = 0;     // data len is 0
             enqueueOutboundPacket(packet);
         }
 
